@@ -1,0 +1,46 @@
+using System;
+using BepInEx.Configuration;
+using ServerSync;
+
+namespace BelviNex {
+  internal static class ServerSyncBridge {
+    private static object _syncObject;
+
+    /// <summary>
+    /// Current and minimum versions are the same value, so clients must run exactly this plugin
+    /// version to join.
+    /// </summary>
+    internal static void Initialize(string pluginGuid, string displayName, string version) {
+      ConfigSync sync = new ConfigSync(pluginGuid) {
+        DisplayName = displayName,
+        CurrentVersion = version,
+        MinimumRequiredVersion = version
+      };
+
+      _syncObject = sync;
+    }
+
+    internal static void AddLockingConfigEntry(ConfigEntry<bool> entry) {
+      GetSync().AddLockingConfigEntry(entry);
+    }
+
+    internal static void AddConfigEntry<T>(ConfigEntry<T> entry) {
+      SyncedConfigEntry<T> synced = GetSync().AddConfigEntry(entry);
+      synced.SynchronizedConfig = true;
+    }
+
+    internal static void Reset() {
+      _syncObject = null;
+    }
+
+    /// <summary>
+    /// Throws if Initialize has not run or Reset has cleared the instance, so entries are never
+    /// added to a missing sync.
+    /// </summary>
+    private static ConfigSync GetSync() {
+      ConfigSync sync = _syncObject as ConfigSync;
+      if (sync == null) throw new InvalidOperationException("ServerSyncBridge was used before successful initialization.");
+      return sync;
+    }
+  }
+}
