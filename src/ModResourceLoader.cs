@@ -145,7 +145,7 @@ namespace BelviNex {
       if (!TryGetPieceTable(hammer, out pieceTable)) return;
 
       AddBuildPrefabsToPieceTable(pieceTable, RegisteredBuildPrefabs);
-      SyrinoBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
+      RavenwoodBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
       // Clears ObjectDB's cached build-piece list so the new pieces show up the next time it is
       // read.
       InvalidateObjectDbBuildPieceCache(db);
@@ -180,7 +180,7 @@ namespace BelviNex {
 
       int original = pieceTable.m_pieces.Count;
       AddBuildPrefabsToPieceTable(pieceTable, RegisteredBuildPrefabs);
-      SyrinoBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
+      RavenwoodBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
 
       if (ObjectDB.instance != null) InvalidateObjectDbBuildPieceCache(ObjectDB.instance);
       return pieceTable.m_pieces.Count - original;
@@ -380,7 +380,7 @@ namespace BelviNex {
       }
 
       AddBuildPrefabsToPieceTable(pieceTable, RegisteredBuildPrefabs);
-      SyrinoBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
+      RavenwoodBuildMenuCompat.EnsureCategoryOnPieceTable(pieceTable, Piece.PieceCategory.Misc);
     }
 
     private void SetupRavenGuides(List<GameObject> scenePrefabs) {

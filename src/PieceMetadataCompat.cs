@@ -21,7 +21,7 @@ namespace BelviNex {
       Piece.UsageTagFlags inferredUsage = InferUsageTags(piece, prefabName);
       piece.m_usage |= inferredUsage;
 
-      SyrinoBuildMenuCompat.ApplyProviderUsageTag(piece);
+      RavenwoodBuildMenuCompat.ApplyProviderUsageTag(piece);
 
       if (piece.m_usage == 0) piece.m_usage = Piece.UsageTagFlags.Req;
     }
@@ -109,7 +109,7 @@ namespace BelviNex {
     }
 
     private static bool IsValidCategory(Piece.PieceCategory category) {
-      return SyrinoBuildMenuCompat.IsKnownCategory(category);
+      return RavenwoodBuildMenuCompat.IsKnownCategory(category);
     }
 
     private static bool ContainsAny(string value, params string[] needles) {

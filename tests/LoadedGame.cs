@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using BelviNex.Example;
+using BepInEx;
+using Xunit;
+
+namespace BelviNex.Tests
+{
+    /// <summary>
+    /// Launch keeps static state, so every test that loads it runs in this one collection.
+    /// </summary>
+    [CollectionDefinition("Plug-in", DisableParallelization = true)]
+    public sealed class PluginCollection
+    {
+    }
+
+    /// <summary>
+    /// The example's game world with the plug-in loaded into it, its settings in a folder of its
+    /// own and its log captured; disposing destroys the plug-in.
+    /// </summary>
+    internal sealed class LoadedGame : IDisposable
+    {
+        public readonly GameWorld World = new GameWorld();
+        public readonly Launch Plugin;
+        public readonly string ConfigFile;
+        private readonly StringWriter _log = new StringWriter();
+        private readonly TextWriter _console = Console.Out;
+
+        public LoadedGame(string recipesSection = null)
+        {
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "belvinex-tests", Guid.NewGuid().ToString("N"));
+            ConfigFile = Path.Combine(Paths.ConfigPath, Launch.PluginGUID + ".cfg");
+            if (recipesSection != null)
+            {
+                Directory.CreateDirectory(Paths.ConfigPath);
+                File.WriteAllText(ConfigFile, "[Recipes]\n" + recipesSection + "\n");
+            }
+
+            Console.SetOut(_log);
+            Plugin = GameWorld.LoadPlugin();
+        }
+
+        public string Log => _log.ToString();
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            Console.SetOut(_console);
+            Directory.Delete(Paths.ConfigPath, true);
+        }
+    }
+}
