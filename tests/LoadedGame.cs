@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using BelviNex.Example;
 using BepInEx;
+using UnityEngine;
 using Xunit;
 
 namespace BelviNex.Tests
@@ -41,6 +43,24 @@ namespace BelviNex.Tests
         }
 
         public string Log => _log.ToString();
+
+        public static GameObject Prefab(string name)
+        {
+            return Launch.modResourceLoader.BuildPrefabs.Find(prefab => prefab.name == name);
+        }
+
+        public static Piece Piece(string name)
+        {
+            return Prefab(name).GetComponent<Piece>();
+        }
+
+        /// <summary>
+        /// The piece's resources as "Item:Amount,Item:Amount".
+        /// </summary>
+        public static string Recipe(string name)
+        {
+            return string.Join(",", Piece(name).m_resources.Select(requirement => requirement.m_resItem.name + ":" + requirement.m_amount));
+        }
 
         public void Dispose()
         {
