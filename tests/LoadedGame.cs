@@ -44,6 +44,14 @@ namespace BelviNex.Tests
 
         public string Log => _log.ToString();
 
+        /// <summary>
+        /// Sets a recipe while the game runs, as a synced value or a settings manager would.
+        /// </summary>
+        public void SetRecipe(string name, string recipe)
+        {
+            Plugin.Config.Bind("Recipes", name, string.Empty, string.Empty).Value = recipe;
+        }
+
         public static GameObject Prefab(string name)
         {
             return Launch.modResourceLoader.BuildPrefabs.Find(prefab => prefab.name == name);
