@@ -1,5 +1,9 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using BelviNex.Example;
 using Jotunn.Managers;
+using ServerSync;
 using UnityEngine;
 using Xunit;
 
@@ -34,6 +38,38 @@ namespace BelviNex.Tests
                     Assert.NotNull(PieceManager.Instance.GetPiece(prefab.name));
                 }
             }
+        }
+
+        [Fact]
+        public void TheSettingsAreRegisteredWithOneConfigSyncAtThePluginsVersion()
+        {
+            new LoadedGame().Dispose();
+            using (LoadedGame game = new LoadedGame())
+            {
+                ConfigSync sync = (ConfigSync)typeof(ServerSyncBridge).GetField("_syncObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.Equal(Launch.PluginGUID, sync.Name);
+                Assert.Equal(Launch.PluginName, sync.DisplayName);
+                Assert.Equal(Launch.PluginVersion, sync.CurrentVersion);
+                Assert.Equal(Launch.PluginVersion, sync.MinimumRequiredVersion);
+                Assert.Same(Launch.LockConfiguration, sync.lockedConfig.BaseConfig);
+
+                object[] recipes = PieceCatalog.GetPrefabNames().Select(name => (object)game.Plugin.Config.Bind("Recipes", name, string.Empty, string.Empty)).ToArray();
+                Assert.Equal(new object[] { Launch.LockConfiguration }.Concat(recipes), sync.allConfigs.Select(entry => (object)entry.BaseConfig));
+                Assert.All(sync.allConfigs, entry => Assert.True(entry.SynchronizedConfig));
+            }
+        }
+
+        [Fact]
+        public void DestroyingThePluginRemovesItsPatchesAndResetsTheSync()
+        {
+            new LoadedGame().Dispose();
+
+            GameWorld world = new GameWorld();
+            world.StartUp();
+
+            Assert.DoesNotContain(world.ZNetScene.m_prefabs, prefab => PieceCatalog.Find(prefab.name) != null);
+            Assert.Empty(world.HammerTable.m_pieces);
+            Assert.Throws<InvalidOperationException>(() => ServerSyncBridge.AddLockingConfigEntry(Launch.LockConfiguration));
         }
     }
 }
