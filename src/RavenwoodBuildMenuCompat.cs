@@ -83,8 +83,6 @@ namespace BelviNex {
 
       for (int i = 0; i < table.m_categories.Count; i++) {
         Piece.PieceCategory category = table.m_categories[i];
-        if (category < 0) continue;
-
         while (hud.m_buildCategoryNames.Count <= (int)category) hud.m_buildCategoryNames.Add(string.Empty);
         if (_resolved && category == _category) {
           hud.m_buildCategoryNames[(int)category] = CategoryName;
