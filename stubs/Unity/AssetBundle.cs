@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.AssetBundle. It reads the plain text placeholder that stands where the
 // art would be, one prefab a line: "<asset path>: <Type>, <Type>, ...". "Child/Type" puts the
 // component on a child named Child; "MeshRenderer(<shader>)" gets one blank material that uses the
-// bundle's own copy of that shader. Lines starting with '#' are comments. Prefabs are inactive.
+// bundle's own copy of that shader, and "Piece(<icon name>)" a blank icon sprite of that name.
+// Lines starting with '#' are comments. Prefabs are inactive.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,6 +97,12 @@ namespace UnityEngine
                 {
                     string shaderName = item.Substring(open + 1).TrimEnd(')');
                     renderer.sharedMaterials = new[] { new Material(new Shader(shaderName, false)) };
+                }
+
+                Piece piece = component as Piece;
+                if (piece != null && open > 0)
+                {
+                    piece.m_icon = new Sprite { name = item.Substring(open + 1).TrimEnd(')') };
                 }
             }
 
