@@ -8,21 +8,14 @@ namespace BelviNex {
   /// ordinal name.
   /// </summary>
   public sealed class FxReplacment {
-    private readonly Dictionary<string, GameObject> _prefabsByName = new Dictionary<string, GameObject>(System.StringComparer.Ordinal);
+    private readonly PrefabLookupCache _prefabsByName = new PrefabLookupCache();
 
     /// <summary>
     /// On duplicate names the first prefab in the list wins; null or unnamed prefabs are skipped. A
     /// null list leaves the map empty.
     /// </summary>
     public void SetInstance(List<GameObject> prefabs) {
-      _prefabsByName.Clear();
-      if (prefabs == null) return;
-
-      for (int i = 0; i < prefabs.Count; i++) {
-        GameObject prefab = prefabs[i];
-        if (prefab == null || string.IsNullOrEmpty(prefab.name)) continue;
-        if (!_prefabsByName.ContainsKey(prefab.name)) _prefabsByName.Add(prefab.name, prefab);
-      }
+      _prefabsByName.Rebuild(prefabs);
     }
 
     /// <summary>
@@ -71,10 +64,10 @@ namespace BelviNex {
         EffectList.EffectData effect = effects[i];
         if (effect == null || effect.m_prefab == null || string.IsNullOrEmpty(effect.m_prefab.name)) continue;
 
-        GameObject replacement;
+        GameObject replacement = _prefabsByName.Find(effect.m_prefab.name, null);
         // Edits the EffectData entries in place, so every user of this prefab's effect list sees
         // the replacement.
-        if (_prefabsByName.TryGetValue(effect.m_prefab.name, out replacement) && replacement != null && !ReferenceEquals(replacement, effect.m_prefab)) {
+        if (replacement != null && !ReferenceEquals(replacement, effect.m_prefab)) {
           effect.m_prefab = replacement;
         }
       }
