@@ -38,6 +38,7 @@ namespace BelviNex {
     private readonly Dictionary<int, string> _sceneHashNames = new Dictionary<int, string>();
     private readonly Dictionary<string, string> _bundlePrefabPaths = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
     private bool _sceneRegistrationCompleted;
+    private Stream _bundleStream;
 
     public readonly List<GameObject> BuildPrefabs = new List<GameObject>();
     public readonly List<GameObject> RegisteredBuildPrefabs = new List<GameObject>();
@@ -45,14 +46,17 @@ namespace BelviNex {
     public AssetBundle AssetBundle { get; private set; }
 
     /// <summary>
-    /// Resets all lists and the registration flag before loading, so calling it again reloads from
-    /// scratch. If the bundle fails to load, BuildPrefabs stays empty.
+    /// Resets all lists and the registration flag and unloads the previous bundle before loading,
+    /// so calling it again reloads from scratch. If the bundle fails to load, BuildPrefabs stays
+    /// empty.
     /// </summary>
     public void LoadAssets() {
       BuildPrefabs.Clear();
       RegisteredBuildPrefabs.Clear();
       _bundlePrefabPaths.Clear();
       _sceneRegistrationCompleted = false;
+      if (AssetBundle != null) AssetBundle.Unload(false);
+      if (_bundleStream != null) _bundleStream.Dispose();
       AssetBundle = GetAssetBundleFromResources("brivovelrome");
 
       if (AssetBundle == null) return;
@@ -270,17 +274,17 @@ namespace BelviNex {
         return null;
       }
 
-      // The stream is closed when this block ends, after LoadFromStream has returned.
-      using (Stream stream = asm.GetManifestResourceStream(match)) {
-        if (stream == null) return null;
+      // The bundle reads its assets from the stream, so the stream stays open until the bundle is
+      // unloaded.
+      _bundleStream = asm.GetManifestResourceStream(match);
+      if (_bundleStream == null) return null;
 
-        AssetBundle bundle = AssetBundle.LoadFromStream(stream);
-        if (bundle == null && Launch.Log != null) {
-          Launch.Log.LogError("AssetBundle.LoadFromStream returned null for " + match + ".");
-        }
-
-        return bundle;
+      AssetBundle bundle = AssetBundle.LoadFromStream(_bundleStream);
+      if (bundle == null && Launch.Log != null) {
+        Launch.Log.LogError("AssetBundle.LoadFromStream returned null for " + match + ".");
       }
+
+      return bundle;
     }
 
     private void RebuildSceneHashCache(List<GameObject> prefabs) {

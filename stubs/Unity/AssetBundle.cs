@@ -2,7 +2,8 @@
 // art would be, one prefab a line: "<asset path>: <Type>, <Type>, ...". "Child/Type" puts the
 // component on a child named Child; "MeshRenderer(<shader>)" gets one blank material that uses the
 // bundle's own copy of that shader, and "Piece(<icon name>)" a blank icon sprite of that name.
-// Lines starting with '#' are comments. Prefabs are inactive.
+// Lines starting with '#' are comments. Prefabs are inactive. As in the engine, the bundle reads an
+// asset from its stream when it is first asked for, so the stream must stay open while it is loaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,23 +14,15 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, GameObject> _assets = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> _assetNames = new List<string>();
+        private Stream _stream;
 
         public static AssetBundle LoadFromStream(Stream stream)
         {
-            AssetBundle bundle = new AssetBundle();
-            using (StreamReader reader = new StreamReader(stream))
+            AssetBundle bundle = new AssetBundle { _stream = stream };
+            foreach (KeyValuePair<string, string> entry in bundle.ReadEntries())
             {
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                {
-                    int colon = line.IndexOf(':');
-                    if (line.TrimStart().StartsWith("#") || colon <= 0) continue;
-
-                    string path = line.Substring(0, colon).Trim();
-                    bundle._assets[path] = CreatePrefab(Path.GetFileNameWithoutExtension(path), line.Substring(colon + 1));
-                    // Asset names are listed in lower case, as the engine lists them.
-                    bundle._assetNames.Add(path.ToLowerInvariant());
-                }
+                // Asset names are listed in lower case, as the engine lists them.
+                bundle._assetNames.Add(entry.Key.ToLowerInvariant());
             }
 
             return bundle;
@@ -41,24 +34,59 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// By full asset path or by file name, in any letter case.
+        /// By full asset path or by file name, in any letter case; the same asset each time.
         /// </summary>
         public T LoadAsset<T>(string name) where T : Object
         {
-            GameObject prefab;
-            if (!_assets.TryGetValue(name, out prefab))
+            GameObject prefab = null;
+            foreach (KeyValuePair<string, string> entry in ReadEntries())
             {
-                foreach (KeyValuePair<string, GameObject> asset in _assets)
+                if (string.Equals(entry.Key, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(Path.GetFileNameWithoutExtension(entry.Key), name, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (string.Equals(Path.GetFileNameWithoutExtension(asset.Key), name, StringComparison.OrdinalIgnoreCase))
+                    if (!_assets.TryGetValue(entry.Key, out prefab))
                     {
-                        prefab = asset.Value;
-                        break;
+                        prefab = _assets[entry.Key] = CreatePrefab(Path.GetFileNameWithoutExtension(entry.Key), entry.Value);
                     }
+
+                    break;
                 }
             }
 
             return prefab as T;
+        }
+
+        /// <summary>
+        /// Keeps the loaded assets unless asked to destroy them too; the stream is the caller's to close.
+        /// </summary>
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects)
+            {
+                foreach (GameObject prefab in _assets.Values) Destroy(prefab);
+            }
+
+            _assets.Clear();
+            _assetNames.Clear();
+            _stream = null;
+        }
+
+        private IEnumerable<KeyValuePair<string, string>> ReadEntries()
+        {
+            if (_stream == null) throw new InvalidOperationException("The AssetBundle has been unloaded.");
+
+            _stream.Position = 0;
+            using (StreamReader reader = new StreamReader(_stream, System.Text.Encoding.UTF8, true, 1024, true))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    int colon = line.IndexOf(':');
+                    if (line.TrimStart().StartsWith("#") || colon <= 0) continue;
+
+                    yield return new KeyValuePair<string, string>(line.Substring(0, colon).Trim(), line.Substring(colon + 1));
+                }
+            }
         }
 
         private static GameObject CreatePrefab(string name, string componentList)
