@@ -40,21 +40,21 @@ namespace BelviNex
         private static CraftingStation FindStation(string prefabName, CraftingStation fallback = null)
         {
             GameObject prefab = PrefabCache.Find(prefabName, _prefabs);
-            if ((Object)prefab != (Object)null)
+            if (prefab != null)
             {
                 CraftingStation station = prefab.GetComponent<CraftingStation>();
-                if ((Object)station == (Object)null)
+                if (station == null)
                 {
                     station = prefab.GetComponentInChildren<CraftingStation>(true);
                 }
 
-                if ((Object)station != (Object)null)
+                if (station != null)
                 {
                     return station;
                 }
             }
 
-            if ((Object)fallback != (Object)null)
+            if (fallback != null)
             {
                 if (Launch.Log != null)
                 {
