@@ -208,10 +208,10 @@ namespace BelviNex
             int applied = 0;
             int missing = 0;
 
-            // Priority 0 here means Harmony's lowest priority, so this postfix runs after other
-            // mods' postfixes on the same method.
+            // Priority.Last is Harmony's lowest priority, so this postfix runs after other mods'
+            // postfixes on the same method.
             RegisterPatch(typeof(FejdStartup), "Awake",
-                NoParameters, null, "FejdStartupAwakePostfix", 0,
+                NoParameters, null, "FejdStartupAwakePostfix", Priority.Last,
                 ref applied, ref missing);
 
             RegisterPatch(typeof(Hud), "Awake",
@@ -223,11 +223,11 @@ namespace BelviNex
                 ref applied, ref missing);
 
             RegisterPatch(typeof(ObjectDB), "CopyOtherDB",
-                OneObjectDbParameter, null, "ObjectDbCopyOtherDbPostfix", 0,
+                OneObjectDbParameter, null, "ObjectDbCopyOtherDbPostfix", Priority.Last,
                 ref applied, ref missing);
 
             RegisterPatch(typeof(ObjectDB), "Awake",
-                NoParameters, null, "ObjectDbAwakePostfix", 0,
+                NoParameters, null, "ObjectDbAwakePostfix", Priority.Last,
                 ref applied, ref missing);
 
             // Prefix and postfix on DungeonDB.Start are registered separately so each can carry
@@ -237,7 +237,7 @@ namespace BelviNex
                 ref applied, ref missing);
 
             RegisterPatch(typeof(DungeonDB), "Start",
-                NoParameters, null, "DungeonDbStartPostfix", 0,
+                NoParameters, null, "DungeonDbStartPostfix", Priority.Last,
                 ref applied, ref missing);
 
             // Reattach Ravenwood pieces before the piece table builds its available
@@ -247,11 +247,11 @@ namespace BelviNex
                 ref applied, ref missing);
 
             RegisterPatch(typeof(PieceTable), "UpdateAvailable",
-                null, null, "PieceTableUpdateAvailablePostfix", 0,
+                null, null, "PieceTableUpdateAvailablePostfix", Priority.Last,
                 ref applied, ref missing);
 
             RegisterPatch(typeof(ZNetScene), "Awake",
-                NoParameters, "ZNetSceneAwakePrefix", "ZNetSceneAwakePostfix", 0,
+                NoParameters, "ZNetSceneAwakePrefix", "ZNetSceneAwakePostfix", Priority.Last,
                 ref applied, ref missing);
 
             if (Log != null)
