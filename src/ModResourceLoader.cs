@@ -428,8 +428,8 @@ namespace BelviNex {
 
       HashSet<string> existing = new HashSet<string>(System.StringComparer.Ordinal);
       for (int i = 0; i < table.m_pieces.Count; i++) {
-        GameObject existing_prefab = table.m_pieces[i];
-        if (existing_prefab != null && !string.IsNullOrEmpty(existing_prefab.name)) existing.Add(existing_prefab.name);
+        GameObject existingPrefab = table.m_pieces[i];
+        if (existingPrefab != null && !string.IsNullOrEmpty(existingPrefab.name)) existing.Add(existingPrefab.name);
       }
 
       for (int i = 0; i < prefabs.Count; i++) {
