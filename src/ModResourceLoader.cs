@@ -57,7 +57,7 @@ namespace BelviNex {
       _sceneRegistrationCompleted = false;
       if (AssetBundle != null) AssetBundle.Unload(false);
       if (_bundleStream != null) _bundleStream.Dispose();
-      AssetBundle = GetAssetBundleFromResources("brivovelrome");
+      AssetBundle = GetAssetBundleFromResources(PieceCatalog.BundleResourceName);
 
       if (AssetBundle == null) return;
       CacheBundlePrefabPaths();
@@ -224,10 +224,8 @@ namespace BelviNex {
     private GameObject LoadPiecePrefab(string prefabName) {
       if (AssetBundle == null || string.IsNullOrWhiteSpace(prefabName)) return null;
 
-      const string folder = "Assets/Custom/Comission/Rome/Pieces/";
-
       // 1) Exact path used by this project.
-      string expectedPath = folder + prefabName + ".prefab";
+      string expectedPath = PieceCatalog.AuthoredPiecesPath + prefabName + ".prefab";
       GameObject prefab = TryLoadGameObject(expectedPath);
       if (prefab != null) return prefab;
 
