@@ -4,20 +4,18 @@ using ServerSync;
 
 namespace BelviNex {
   internal static class ServerSyncBridge {
-    private static object _syncObject;
+    private static ConfigSync _sync;
 
     /// <summary>
     /// Current and minimum versions are the same value, so clients must run exactly this plugin
     /// version to join.
     /// </summary>
     internal static void Initialize(string pluginGuid, string displayName, string version) {
-      ConfigSync sync = new ConfigSync(pluginGuid) {
+      _sync = new ConfigSync(pluginGuid) {
         DisplayName = displayName,
         CurrentVersion = version,
         MinimumRequiredVersion = version
       };
-
-      _syncObject = sync;
     }
 
     internal static void AddLockingConfigEntry(ConfigEntry<bool> entry) {
@@ -30,7 +28,7 @@ namespace BelviNex {
     }
 
     internal static void Reset() {
-      _syncObject = null;
+      _sync = null;
     }
 
     /// <summary>
@@ -38,9 +36,8 @@ namespace BelviNex {
     /// added to a missing sync.
     /// </summary>
     private static ConfigSync GetSync() {
-      ConfigSync sync = _syncObject as ConfigSync;
-      if (sync == null) throw new InvalidOperationException("ServerSyncBridge was used before successful initialization.");
-      return sync;
+      if (_sync == null) throw new InvalidOperationException("ServerSyncBridge was used before successful initialization.");
+      return _sync;
     }
   }
 }

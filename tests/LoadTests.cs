@@ -46,7 +46,7 @@ namespace BelviNex.Tests
             new LoadedGame().Dispose();
             using (LoadedGame game = new LoadedGame())
             {
-                ConfigSync sync = (ConfigSync)typeof(ServerSyncBridge).GetField("_syncObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                ConfigSync sync = (ConfigSync)typeof(ServerSyncBridge).GetField("_sync", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 Assert.Equal(Launch.PluginGUID, sync.Name);
                 Assert.Equal(Launch.PluginName, sync.DisplayName);
                 Assert.Equal(Launch.PluginVersion, sync.CurrentVersion);
