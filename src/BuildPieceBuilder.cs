@@ -488,8 +488,7 @@ namespace BelviNex
                 return prefab;
             }
 
-            ObjectDB objectDatabase = ObjectDB.instance;
-            GameObject databasePrefab = ObjectDbCompat.FindItemPrefab(objectDatabase, itemName);
+            GameObject databasePrefab = ObjectDbCompat.FindItemPrefab(ObjectDB.instance, itemName);
             if (databasePrefab != null)
             {
                 _allPrefabCache.Remember(databasePrefab);

@@ -18,8 +18,7 @@ namespace BelviNex {
       // without a null check.
       if (piece.m_resources == null) piece.m_resources = new Piece.Requirement[0];
 
-      Piece.UsageTagFlags inferredUsage = InferUsageTags(piece, prefabName);
-      piece.m_usage |= inferredUsage;
+      piece.m_usage |= InferUsageTags(piece, prefabName);
 
       RavenwoodBuildMenuCompat.ApplyProviderUsageTag(piece);
 
