@@ -22,7 +22,7 @@ namespace BelviNex {
 
       RavenwoodBuildMenuCompat.ApplyProviderUsageTag(piece);
 
-      if (piece.m_usage == 0) piece.m_usage = Piece.UsageTagFlags.Req;
+      if (piece.m_usage == Piece.UsageTagFlags.None) piece.m_usage = Piece.UsageTagFlags.Req;
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ namespace BelviNex {
 
         bool bad = false;
         if (!piece.m_enabled) { disabled++; bad = true; }
-        if (piece.m_usage == 0) { zeroUsage++; bad = true; }
+        if (piece.m_usage == Piece.UsageTagFlags.None) { zeroUsage++; bad = true; }
         if (!IsValidCategory(piece.m_category)) { invalidCategory++; bad = true; }
         // A piece can fail several checks at once, so the individual counts may add up to more
         // than the number of bad prefabs.
